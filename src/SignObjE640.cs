@@ -274,7 +274,7 @@ namespace SelfHostComponent
         {
             try
             {
-                string root = Path.GetFullPath(baseFolder).TrimEnd('\\') + "\\";
+                string root = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string full = Path.GetFullPath(filePath);
                 return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }
