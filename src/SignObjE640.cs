@@ -171,17 +171,17 @@ namespace SelfHostComponent
             {
                 for (int i = 0; i < packetSize; i++)
                 {
-                    tagPACKETS di = new tagPACKETS();
-                    di.btn = i;
-                    int iRet = PPE640_getPackets(DEVICE_TYPE_ID.PPE640_DEVICE, ref di);
+                    tagPACKETS packet = new tagPACKETS();
+                    packet.btn = i;
+                    int iRet = PPE640_getPackets(DEVICE_TYPE_ID.PPE640_DEVICE, ref packet);
                     IntPtr inkPointTimeStr = PPE640_GetInkPointTime(DEVICE_TYPE_ID.PPE640_DEVICE, i);
                     if (iRet == 0)
                     {
                         Ink ink = new Ink();
-                        ink.pressure = di.Press;
-                        ink.x = di.X;
-                        ink.y = di.Y;
-                        ink.bStrokeEnd = di.bStrokeEnd;
+                        ink.pressure = packet.Press;
+                        ink.x = packet.X;
+                        ink.y = packet.Y;
+                        ink.bStrokeEnd = packet.bStrokeEnd;
                         ink.Time = Marshal.PtrToStringAnsi(inkPointTimeStr);
                         list.Add(ink);
                     }
@@ -300,18 +300,18 @@ namespace SelfHostComponent
             }
             else if (type == 2)
             {
-                tagPPAXIS pressure;
-                PPE640_getDeviceInfoPPAXIS(DEVICE_TYPE_ID.PPE640_DEVICE, type, out pressure);
+                tagPPAXIS axis;
+                PPE640_getDeviceInfoPPAXIS(DEVICE_TYPE_ID.PPE640_DEVICE, type, out axis);
                 StringBuilder value = new StringBuilder();
-                value.AppendFormat("{0},{1}", pressure.axMin, pressure.axMax);
+                value.AppendFormat("{0},{1}", axis.axMin, axis.axMax);
                 return value.ToString();
             }
             else if (type == 3)
             {
-                tagPPAXIS pressure;
-                PPE640_getDeviceInfoPPAXIS(DEVICE_TYPE_ID.PPE640_DEVICE, type, out pressure);
+                tagPPAXIS axis;
+                PPE640_getDeviceInfoPPAXIS(DEVICE_TYPE_ID.PPE640_DEVICE, type, out axis);
                 StringBuilder value = new StringBuilder();
-                value.AppendFormat("{0},{1}", pressure.axMin, pressure.axMax);
+                value.AppendFormat("{0},{1}", axis.axMin, axis.axMax);
                 return value.ToString();
             }
             else if (type == 4)
@@ -364,8 +364,8 @@ namespace SelfHostComponent
         public override string SaveDrawImage(int type, int dpi, string path)
         {
             StringBuilder strPath = new StringBuilder();
-            string str = path.Substring(0, 2);
-            if (path.Contains(":\\") || str.CompareTo("\\\\") == 0)
+            string prefix = path.Substring(0, 2);
+            if (path.Contains(":\\") || prefix.CompareTo("\\\\") == 0)
             {
                 strPath.Append(path);
             }
@@ -422,9 +422,9 @@ namespace SelfHostComponent
 
         public override string PadID()
         {
-            StringBuilder PadIdBuild = new StringBuilder(11);
-            PPE640_GetHWPadID(DEVICE_TYPE_ID.PPE640_DEVICE, PadIdBuild);
-            return PadIdBuild.ToString().Substring(0, 10);
+            StringBuilder padID = new StringBuilder(11);
+            PPE640_GetHWPadID(DEVICE_TYPE_ID.PPE640_DEVICE, padID);
+            return padID.ToString().Substring(0, 10);
 
         }
 
@@ -438,8 +438,8 @@ namespace SelfHostComponent
         public override string SaveDrawVideo(int type, int fpsIndex, string path)
         {
             StringBuilder strPath = new StringBuilder();
-            string str = path.Substring(0, 2);
-            if (path.Contains(":\\") || str.CompareTo("\\\\") == 0)
+            string prefix = path.Substring(0, 2);
+            if (path.Contains(":\\") || prefix.CompareTo("\\\\") == 0)
             {
                 strPath.Append(path);
             }
