@@ -134,8 +134,7 @@ namespace SelfHostComponent
 
         public override bool InitialDevice(int id, IntPtr hWnd, int width, int height)
         {
-            bool iRet = PPE640_InitialDevice((DEVICE_TYPE_ID)id, hWnd, 0, 0, width, height);
-            return iRet;
+            return PPE640_InitialDevice((DEVICE_TYPE_ID)id, hWnd, 0, 0, width, height);
         }
 
         public override bool IsValid()
@@ -386,7 +385,6 @@ namespace SelfHostComponent
             IntPtr iEncodeContent;
             try
             {
-                iEncodeContent = IntPtr.Zero;
                 iEncodeContent = PPE640_PacketsBase64Encode(DEVICE_TYPE_ID.PPE640_DEVICE, 3);
 
                 /// 假如取得圖檔的內容，並且為新的內容才加入事件清單中。
@@ -410,7 +408,6 @@ namespace SelfHostComponent
             catch (Exception e)
             {
                 Debug.WriteLine(e.Message);
-                string json = JsonConvert.SerializeObject(eventList);
             }
 
             DebugWriter.WriteLog("GetInks() : eventList count = " + eventList.Count);
@@ -460,7 +457,6 @@ namespace SelfHostComponent
             IntPtr iEncodeContent;
             try
             {
-                iEncodeContent = IntPtr.Zero;
                 iEncodeContent = PPE640_GetDrawingVideoBase64Data(DEVICE_TYPE_ID.PPE640_DEVICE);
                 if (iEncodeContent != IntPtr.Zero)
                 {
@@ -486,7 +482,6 @@ namespace SelfHostComponent
             catch (Exception e)
             {
                 Debug.WriteLine(e.Message);
-                string json = JsonConvert.SerializeObject(eventList);
             }
 
             DebugWriter.WriteLog("GetDrawingVideoBase64Data() : eventList count = " + eventList.Count);
