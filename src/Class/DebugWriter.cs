@@ -7,9 +7,9 @@ namespace SelfHostComponent.Class
     /// </summary>
     public static class DebugWriter
     {
-        public static void WriteLog(string s)
+        public static void WriteLog(string message)
         {
-            Trace.WriteLine(s);
+            Trace.WriteLine(message);
         }
     }
 }

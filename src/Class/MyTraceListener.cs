@@ -14,13 +14,13 @@ namespace SelfHostComponent.Class
         /// <summary>
         /// コンストラクタ
         /// </summary>
-        /// <param name="s">ログ出力先のファイルのフルパス</param>
-        public MyTraceListener(string s)
+        /// <param name="path">ログ出力先のファイルのフルパス</param>
+        public MyTraceListener(string path)
         {
-            logPath = s;
+            logPath = path;
             // Opening without append creates or empties the file, so each listener starts a fresh
             // log.
-            using (var obj = new StreamWriter(logPath))
+            using (new StreamWriter(logPath))
             {
             }
         }
