@@ -363,13 +363,17 @@ namespace SelfHostComponent
         public override string SaveDrawImage(int type, int dpi, string path)
         {
             StringBuilder strPath = new StringBuilder();
-            string prefix = path.Substring(0, 2);
+            string prefix = path.Substring(0, Math.Min(2, path.Length));
             if (path.Contains(":\\") || prefix.CompareTo("\\\\") == 0)
             {
                 strPath.Append(path);
             }
             else {
                 strPath.Append(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + path);
+            }
+            if (!IsInsideFolder(Environment.GetFolderPath(Environment.SpecialFolder.Personal), strPath.ToString()))
+            {
+                return null;
             }
 
             int iRet = PPE640_SaveDrawingImage(DEVICE_TYPE_ID.PPE640_DEVICE, (uint)type, strPath, dpi);
@@ -421,7 +425,7 @@ namespace SelfHostComponent
         {
             StringBuilder padID = new StringBuilder(11);
             PPE640_GetHWPadID(DEVICE_TYPE_ID.PPE640_DEVICE, padID);
-            return padID.ToString().Substring(0, 10);
+            return padID.ToString().Substring(0, Math.Min(10, padID.Length));
 
         }
 
@@ -435,7 +439,7 @@ namespace SelfHostComponent
         public override string SaveDrawVideo(int type, int fpsIndex, string path)
         {
             StringBuilder strPath = new StringBuilder();
-            string prefix = path.Substring(0, 2);
+            string prefix = path.Substring(0, Math.Min(2, path.Length));
             if (path.Contains(":\\") || prefix.CompareTo("\\\\") == 0)
             {
                 strPath.Append(path);
@@ -443,6 +447,10 @@ namespace SelfHostComponent
             else
             {
                 strPath.Append(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + path);
+            }
+            if (!IsInsideFolder(Environment.GetFolderPath(Environment.SpecialFolder.Personal), strPath.ToString()))
+            {
+                return null;
             }
 
             int iRet = PPE640_SaveDrawingVideo(DEVICE_TYPE_ID.PPE640_DEVICE, type, fpsIndex, strPath);

@@ -23,6 +23,7 @@
 #define ERR_FILE 1
 #define ERR_NOT_RECORDING 2
 #define ERR_FORMAT 3
+#define ERR_NO_DEVICE 4
 #define PACKET_TEXT_FORMAT 6
 
 typedef struct { int btn, x, y, press, end; } PACKET; /* tagPACKETS as the caller lays it out */
@@ -199,8 +200,8 @@ int PPE640_getDeviceInfo(int deviceID, int nIndex, void *lpOutput)
 
 int PPE640_GetHWPadID(int deviceID, char *padID)
 {
-    strcpy(padID, PAD_ID);
-    return 0;
+    strcpy(padID, initialised ? PAD_ID : ""); /* no device, no id */
+    return initialised ? 0 : ERR_NO_DEVICE;
 }
 
 int PPE640_GetTotalPacketsNumber(int deviceID) { return inkCount; }

@@ -106,6 +106,7 @@ namespace SelfHostComponent.Tests
             Assert.Equal("", Get("About"));
             Call<bool>("UninitialDevice");
             Assert.False(Call<bool>("IsValid"));
+            Assert.Equal("", Call<string>("PadID"));
         }
 
         [Fact]
@@ -185,6 +186,8 @@ namespace SelfHostComponent.Tests
             Assert.False(File.Exists(Path.Combine(Personal, name)));
             Assert.Equal("true", Call<string>("EnableSaveVideoData?bEnable=true"));
             Assert.Equal(Personal + "\\" + name, Call<string>("SaveDrawVideo?type=1&fpsIndex=0&path=" + name));
+            Assert.Null(Call<string>("SaveDrawVideo?type=1&fpsIndex=0&path=..%5C" + name));
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Personal), name)));
             PPSignEvent video = Assert.Single(JsonConvert.DeserializeObject<List<PPSignEvent>>(Call<string>("GetDrawingVideoBase64Data")));
             Assert.Equal(video.base64Image.Length, video.base64ImageLength);
             Assert.Equal(File.ReadAllText(Path.Combine(Personal, name)), Unbase64(video.base64Image));
@@ -220,14 +223,17 @@ namespace SelfHostComponent.Tests
         }
 
         [Fact]
-        public void SaveDrawImageKeepsAnAbsolutePathAndGivesBackTheErrorCode()
+        public void SaveDrawImageKeepsItsFileInThePersonalFolderAndGivesBackTheErrorCode()
         {
-            string file = Path.Combine(Path.GetTempPath(), Unique(".svg"));
-            string unc = "\\" + file.Replace('/', '\\');
-            Assert.Equal(unc, Call<string>("SaveDrawImage?type=1&dpi=96&path=" + Uri.EscapeDataString(unc)));
-            Assert.True(File.Exists(file));
-            File.Delete(file);
-            Assert.Equal("1", Call<string>("SaveDrawImage?type=1&dpi=96&path=" + Uri.EscapeDataString("\\\\no-such-folder\\x.svg")));
+            string name = Unique(".svg"), outside = Path.Combine(Path.GetTempPath(), name);
+            string inside = "\\" + Path.Combine(Personal, name).Replace('/', '\\');
+            Assert.Equal(inside, Call<string>("SaveDrawImage?type=1&dpi=96&path=" + Uri.EscapeDataString(inside)));
+            Assert.True(File.Exists(Path.Combine(Personal, name)));
+            File.Delete(Path.Combine(Personal, name));
+            Assert.Null(Call<string>("SaveDrawImage?type=1&dpi=96&path=" + Uri.EscapeDataString("\\" + outside.Replace('/', '\\'))));
+            Assert.Null(Call<string>("SaveDrawImage?type=1&dpi=96&path=..%5C" + name));
+            Assert.False(File.Exists(outside) || File.Exists(Path.Combine(Path.GetDirectoryName(Personal), name)));
+            Assert.Equal("1", Call<string>("SaveDrawImage?type=1&dpi=96&path=" + Uri.EscapeDataString("no-such-folder\\x.svg")));
         }
     }
 }
